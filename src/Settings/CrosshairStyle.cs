@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+using WpfBrush = System.Windows.Media.Brush;
+using DesktopGauge.Helpers;
+
+namespace DesktopGauge.Settings;
+
+/// <summary>
+/// Dot is the zero value, so an unset style draws a dot.
+/// </summary>
+public enum CrosshairStyle
+{
+    Dot,
+    Cross
+}
