@@ -682,14 +682,14 @@ public sealed class SensorService : IDisposable
         ISensor down = Find(realest, SensorType.Throughput, "Download Speed");
         if (down != null)
         {
-            Add(down, "net", label, "DOWN", "Mbps", 0, NetworkScaleMbps, MetricKind.Throughput,
+            Add(down, "net", label, "DOWN", "Mbps", 0, NetworkScaleMbps, MetricKind.Rate,
                 Provenance.OperatingSystem, true, transform: ToMbps);
         }
 
         ISensor up = Find(realest, SensorType.Throughput, "Upload Speed");
         if (up != null)
         {
-            Add(up, "net", label, "UP", "Mbps", 0, NetworkScaleMbps, MetricKind.Throughput,
+            Add(up, "net", label, "UP", "Mbps", 0, NetworkScaleMbps, MetricKind.Rate,
                 Provenance.OperatingSystem, true, transform: ToMbps);
         }
     }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DesktopGauge.Sensors;
-using DesktopGauge.ThemeManagement;
 
 namespace DesktopGauge.Settings;
 

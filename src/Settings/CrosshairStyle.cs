@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using WpfBrush = System.Windows.Media.Brush;
-using DesktopGauge.Helpers;
 
 namespace DesktopGauge.Settings;
 

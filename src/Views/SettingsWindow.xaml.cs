@@ -730,7 +730,7 @@ public partial class SettingsWindow : Window, INotifyPropertyChanged
                 .AddMinutes(TimerDelayMinutes);
         }
 
-        var action = TimerActionIsShutdown ? PowerTimerAction.Shutdown : PowerTimerAction.SignOut;
+        var action = TimerActionIsShutdown ? PowerTimerAction.Shutdown : PowerTimerAction.LogOff;
         // TryArm's message becomes the visible error. Success clears any earlier error.
         TimerError = _viewModel.PowerTimer.TryArm(
             action,
