@@ -41,7 +41,7 @@ public class SensorTests
 
     [Theory]
     // A GPU group's "CORE" label stays with the GPU text although IsCpu matches "CORE ".
-    [InlineData("/gpu-nvidia/0", "NVIDIA GeForce RTX 4070", "CORE", MetricKind.Temperature, "How hot the main graphics chip is.")]
+    [InlineData("/gpu-nvidia/0", "NVIDIA GeForce RTX 4070", "CORE TEMP", MetricKind.Temperature, "How hot the main graphics chip is.")]
     // A motherboard "CPU TEMP" stays with the motherboard text.
     [InlineData("board", "Motherboard (NCT6798D)", "CPU TEMP", MetricKind.Temperature, "How hot the named area of the motherboard is.")]
     [InlineData("cpu", "Ryzen 7 7800X3D", "CPU TEMP", MetricKind.Temperature, "The overall temperature reported for the CPU.")]
@@ -94,7 +94,7 @@ public class SensorTests
         Assert.Equal(now, retained.PublishedAtUtc);
         Assert.Equal(1, retained.ConsecutiveFailures);
 
-        tracker.RecordFailure(metrics, now, "poll threw X");
+        Assert.Equal(SnapshotFreshness.RetainedAfterPollFailure, tracker.RecordFailure(metrics, now, "poll threw X").Freshness);
         var stale = tracker.RecordFailure(metrics, now, "poll threw X");
         Assert.Equal(SnapshotFreshness.Stale, stale.Freshness);
         Assert.Equal(3, stale.ConsecutiveFailures);
