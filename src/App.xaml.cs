@@ -110,6 +110,13 @@ public partial class App : Application
         base.OnExit(e);
     }
 
+    /// <summary>WPF then closes the windows in the order they were made, the overlay first.</summary>
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
+    {
+        base.OnSessionEnding(e);
+        if (!e.Cancel) _settingsWindow?.Close();
+    }
+
     /// <summary>
     /// The settings window closes first, so its preview has ended before the overlay's last save
     /// in OnClosed.

@@ -15,7 +15,6 @@ internal sealed class MouseChord : IDisposable
     private const int WM_LBUTTONUP = 0x0202;
     private const int WM_RBUTTONDOWN = 0x0204;
     private const int WM_RBUTTONUP = 0x0205;
-    private const uint GA_ROOT = 2;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct POINT
@@ -46,12 +45,6 @@ internal sealed class MouseChord : IDisposable
     [DllImport("user32.dll")]
     private static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
 
-    [DllImport("user32.dll")]
-    private static extern nint WindowFromPoint(POINT point);
-
-    [DllImport("user32.dll")]
-    private static extern nint GetAncestor(nint hwnd, uint flags);
-
     [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
     private static extern nint GetModuleHandle(string? moduleName);
 
@@ -76,7 +69,9 @@ internal sealed class MouseChord : IDisposable
         _hook = SetWindowsHookEx(WH_MOUSE_LL, _proc, GetModuleHandle(null), 0);
     }
 
-    /// <summary>Whether a chord fired within the last <paramref name="milliseconds"/>.</summary>
+    /// <summary>
+    /// Whether a fired chord's buttons were released within the last <paramref name="milliseconds"/>.
+    /// </summary>
     public bool FiredRecently(int milliseconds)
         => _lastFiredTicks is { } fired && Environment.TickCount64 - fired <= milliseconds;
 
@@ -95,13 +90,16 @@ internal sealed class MouseChord : IDisposable
 
             // Re-armed only when both buttons are up, so one long press fires once. Checked on a
             // press only, so moving onto the window with both buttons held does not count.
+            // Each release of a fired chord's button is stamped, so the window's own button-up that
+            // follows it is known as half of the chord however long the chord was held.
             var pressed = message is WM_LBUTTONDOWN or WM_RBUTTONDOWN;
+            if (_fired && message is WM_LBUTTONUP or WM_RBUTTONUP)
+                _lastFiredTicks = Environment.TickCount64;
             if (!_leftDown && !_rightDown)
                 _fired = false;
             else if (pressed && _leftDown && _rightDown && !_fired && IsOverTarget(lParam))
             {
                 _fired = true;
-                _lastFiredTicks = Environment.TickCount64;
                 _onChord();
             }
         }
@@ -112,9 +110,10 @@ internal sealed class MouseChord : IDisposable
     {
         var target = _target();
         if (target == 0) return false;
-        var info = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
-        var under = WindowFromPoint(info.pt);
-        return under != 0 && GetAncestor(under, GA_ROOT) == target;
+        // The window's rectangle, not Windows' hit test, which passes over a click-through window.
+        var pt = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam).pt;
+        return NativeMethods.TryGetWindowRect(target, out var rect)
+            && pt.X >= rect.Left && pt.X < rect.Right && pt.Y >= rect.Top && pt.Y < rect.Bottom;
     }
 
     public void Dispose()
