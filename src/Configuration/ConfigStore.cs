@@ -47,7 +47,7 @@ public static class ConfigStore
         return new AppConfig();
     }
 
-    public static void Save(AppConfig config) => WriteAtomically(config.Clamp(), true);
+    public static bool Save(AppConfig config) => WriteAtomically(config.Clamp(), true);
 
     private static bool TryLoad(string path, out AppConfig config)
     {

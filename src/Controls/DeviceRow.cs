@@ -18,9 +18,9 @@ public sealed class DeviceRow : Panel
     private int _maxColumns = 4;
     private bool _showGlyph = true;
 
-    public DeviceGlyph Glyph { get => _glyph; set { _glyph = value; InvalidateVisual(); } }
-    public bool ShowGlyph { get => _showGlyph; set { _showGlyph = value; InvalidateVisual(); } }
-    public string DeviceName { get => _deviceName; set { _deviceName = value; InvalidateVisual(); } }
+    public DeviceGlyph Glyph { get => _glyph; set { _glyph = value; InvalidateMeasure(); InvalidateVisual(); } }
+    public bool ShowGlyph { get => _showGlyph; set { _showGlyph = value; InvalidateMeasure(); InvalidateVisual(); } }
+    public string DeviceName { get => _deviceName; set { _deviceName = value; InvalidateMeasure(); InvalidateVisual(); } }
     public Color Accent { get => _accent; set { _accent = value; InvalidateVisual(); } }
     public double Scale { get => _scale; set { _scale = value; InvalidateMeasure(); InvalidateVisual(); } }
     /// <summary>

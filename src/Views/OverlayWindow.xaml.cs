@@ -107,6 +107,8 @@ public partial class OverlayWindow : Window
         MouseLeftButtonDown += OnDragStart;
         MouseMove += OnDragMove;
         MouseLeftButtonUp += OnDragEnd;
+        // A capture lost mid-drag means the button-up will not arrive here.
+        LostMouseCapture += (_, _) => CancelDrag();
         // Marking the press handled stops the window's bubbling handler from starting a drag on
         // the close button.
         CloseButton.MouseLeftButtonDown += (_, e) => e.Handled = true;

@@ -760,8 +760,15 @@ public partial class SettingsWindow : Window, INotifyPropertyChanged
             local = local.AddDays(1);
         }
 
-        // An ArgumentException from building the offset is reported to the caller as a clock time
-        // that does not exist, which matches the message SetTimer shows.
+        // A local time the clocks skip, or an ArgumentException from building the offset, is
+        // reported to the caller as a clock time that does not exist, which matches the message
+        // SetTimer shows.
+        if (TimeZoneInfo.Local.IsInvalidTime(local))
+        {
+            target = default;
+            return false;
+        }
+
         try
         {
             target = new DateTimeOffset(local);
