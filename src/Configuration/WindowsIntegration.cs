@@ -126,10 +126,10 @@ public static class WindowsIntegration
     /// <summary>
     /// The task counts as valid only if every checked property equals what RegisterOrRepairTask
     /// writes. A mismatch, a missing member or a COM error returns false. The caller still owns and
-    /// releases taskObject.
+    /// releases task.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    private static bool IsExpectedStartupTask(dynamic taskObject)
+    private static bool IsExpectedStartupTask(dynamic task)
     {
         dynamic? definition = null;
         dynamic? actions = null;
@@ -141,7 +141,6 @@ public static class WindowsIntegration
 
         try
         {
-            var task = taskObject;
             if (task.Enabled != true)
             {
                 return false;
@@ -541,7 +540,7 @@ public static class WindowsIntegration
             dynamic? triggers = null;
             dynamic? trigger = null;
             dynamic? actions = null;
-            dynamic? runtimeAction = null;
+            dynamic? execAction = null;
             dynamic? registeredTask = null;
 
             try
@@ -586,11 +585,11 @@ public static class WindowsIntegration
                 trigger.UserId = currentUser.Name;
 
                 actions = definition.Actions;
-                runtimeAction = actions.Create(TaskActionExec);
-                runtimeAction.Id = "Start" + AppIdentity.AssemblyName;
-                runtimeAction.Path = executablePath;
-                runtimeAction.Arguments = string.Empty;
-                runtimeAction.WorkingDirectory = executableDirectory;
+                execAction = actions.Create(TaskActionExec);
+                execAction.Id = "Start" + AppIdentity.AssemblyName;
+                execAction.Path = executablePath;
+                execAction.Arguments = string.Empty;
+                execAction.WorkingDirectory = executableDirectory;
 
                 // Interactive-token logon with a null password stores no credentials. The task
                 // then runs only in the user's own signed-in session. The returned task object is
@@ -607,7 +606,7 @@ public static class WindowsIntegration
             finally
             {
                 ReleaseComObject(registeredTask);
-                ReleaseComObject(runtimeAction);
+                ReleaseComObject(execAction);
                 ReleaseComObject(actions);
                 ReleaseComObject(trigger);
                 ReleaseComObject(triggers);

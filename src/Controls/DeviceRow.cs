@@ -122,8 +122,8 @@ public sealed class DeviceRow : Panel
 
         // Faint full-height rail in the group's accent.
         var baseline = Theme.Frozen(Theme.WithAlpha(_accent, 20));
-        var cap = railWidth / 2;
-        dc.DrawRoundedRectangle(baseline, null, new Rect(0, 0, railWidth, height), cap, cap);
+        var cornerRadius = railWidth / 2;
+        dc.DrawRoundedRectangle(baseline, null, new Rect(0, 0, railWidth, height), cornerRadius, cornerRadius);
 
         // The lit segment rises from the bottom to the group's level, topped by a brighter cap.
         var level = RailLevel;
@@ -134,10 +134,10 @@ public sealed class DeviceRow : Panel
             var lit = Math.Max(railWidth, height * value);
             var litTop = height - lit;
             dc.DrawRoundedRectangle(Theme.Frozen(Theme.WithAlpha(_accent, 242)), null,
-                new Rect(0, litTop, railWidth, lit), cap, cap);
-            var core = Math.Max(railWidth * 0.85, 2.0);
+                new Rect(0, litTop, railWidth, lit), cornerRadius, cornerRadius);
+            var capHeight = Math.Max(railWidth * 0.85, 2.0);
             dc.DrawRoundedRectangle(Theme.Frozen(Theme.Lerp(_accent, Colors.White, 0.62)), null,
-                new Rect(0, litTop, railWidth, core), cap, cap);
+                new Rect(0, litTop, railWidth, capHeight), cornerRadius, cornerRadius);
         }
 
         if (_showGlyph && _glyph != DeviceGlyph.None)

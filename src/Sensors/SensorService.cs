@@ -436,8 +436,8 @@ public sealed class SensorService : IDisposable
         DiscoverDriveSpace();
         // This holds every GPU. The flag below is true when at least one of them is not classed as
         // integrated.
-        IHardware[] discreteGpus = _computer.Hardware.Where(IsGpu).ToArray();
-        bool hasLikelyDiscreteGpu = discreteGpus.Any(gpu => !IsLikelyIntegratedGpu(gpu));
+        IHardware[] gpus = _computer.Hardware.Where(IsGpu).ToArray();
+        bool hasLikelyDiscreteGpu = gpus.Any(gpu => !IsLikelyIntegratedGpu(gpu));
 
         foreach (IHardware hw in _computer.Hardware)
         {
@@ -646,7 +646,7 @@ public sealed class SensorService : IDisposable
         {
         }
 
-        IHardware realest = null;
+        IHardware busiestAdapter = null;
         // Starting below zero lets an adapter with no recorded traffic still be chosen. On equal
         // totals the first adapter wins.
         float bestTotal = -1;
@@ -664,29 +664,29 @@ public sealed class SensorService : IDisposable
             if (total > bestTotal)
             {
                 bestTotal = total;
-                realest = net;
+                busiestAdapter = net;
             }
         }
 
-        if (realest is null)
+        if (busiestAdapter is null)
         {
             return;
         }
 
         // Eligible adapters are labelled with their shortened description; otherwise the hardware
         // name is used as it is.
-        string label = eligible.TryGetValue(realest.Name, out string description)
+        string label = eligible.TryGetValue(busiestAdapter.Name, out string description)
             ? ShortenAdapterName(description)
-            : realest.Name;
+            : busiestAdapter.Name;
 
-        ISensor down = Find(realest, SensorType.Throughput, "Download Speed");
+        ISensor down = Find(busiestAdapter, SensorType.Throughput, "Download Speed");
         if (down != null)
         {
             Add(down, "net", label, "DOWN", "Mbps", 0, NetworkScaleMbps, MetricKind.Rate,
                 Provenance.OperatingSystem, true, transform: ToMbps);
         }
 
-        ISensor up = Find(realest, SensorType.Throughput, "Upload Speed");
+        ISensor up = Find(busiestAdapter, SensorType.Throughput, "Upload Speed");
         if (up != null)
         {
             Add(up, "net", label, "UP", "Mbps", 0, NetworkScaleMbps, MetricKind.Rate,
@@ -859,8 +859,8 @@ public sealed class SensorService : IDisposable
         {
             // "CCD1 (Tdie)" becomes "CCD1". Add ignores a sensor id already bound, so sensors
             // claimed here or as CPU TEMP keep these labels and the generic loop below skips them.
-            string id = ccd.Name.Replace(" (Tdie)", string.Empty).Trim().ToUpperInvariant();
-            Add(ccd, "cpu", chip, id, "°C", 0, 95, MetricKind.Temperature,
+            string label = ccd.Name.Replace(" (Tdie)", string.Empty).Trim().ToUpperInvariant();
+            Add(ccd, "cpu", chip, label, "°C", 0, 95, MetricKind.Temperature,
                 Provenance.HardwareSensor, visible: false, scaleBehavior: MetricScaleBehavior.HigherIsWorse);
         }
 
@@ -1465,12 +1465,12 @@ public sealed class SensorService : IDisposable
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(type => type, StringComparer.Ordinal)
                 .ToArray();
-            string memoryVendor = _memoryVendor.Length > 0 ? $" · {_memoryVendor}" : string.Empty;
+            string vendorText = _memoryVendor.Length > 0 ? $" · {_memoryVendor}" : string.Empty;
             string typeText = moduleTypes.Length > 0 ? $" {string.Join(" / ", moduleTypes)}" : string.Empty;
             AddSpec(
                 "Memory",
                 "Modules",
-                $"{FormatMemoryModuleSizes(modules.Select(device => device.Size))}{typeText}{memoryVendor}");
+                $"{FormatMemoryModuleSizes(modules.Select(device => device.Size))}{typeText}{vendorText}");
             // Distinct non-zero speeds in ascending order, for example "4800 MT/s / 6000 MT/s".
             ushort[] speeds = [.. modules.Select(device => device.ConfiguredSpeed)
                 .Where(speed => speed > 0)
@@ -1697,12 +1697,12 @@ public sealed class SensorService : IDisposable
         {
             // The sensor is read at poll time, so the value is whatever the last update left
             // there.
-            float? v = sensor.Value;
-            if (v is null || float.IsNaN(v.Value))
+            float? value = sensor.Value;
+            if (value is null || float.IsNaN(value.Value))
             {
                 return MetricReading.Unavailable("sensor returned no value");
             }
-            double result = v.Value;
+            double result = value.Value;
 
             // Temperatures read exactly zero when we lack access. Surface that as
             // Unavailable rather than a cold reading.

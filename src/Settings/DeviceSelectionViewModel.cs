@@ -204,29 +204,29 @@ public sealed class DeviceSelectionViewModel : ObservableObject
             if (Readings.Count == 0)
                 return false;
 
-            var groupCount = 0;
-            var groupSelected = 0;
+            var unitCount = 0;
+            var selectedUnits = 0;
 
             // Each ungrouped reading is one unit and each exclusive group is one unit. For
             // example, 2 ungrouped readings plus one group give 3 units; 1 ungrouped reading and
             // the group shown gives 2 of 3, so the result is null.
             foreach (var reading in Readings.Where(reading => string.IsNullOrWhiteSpace(reading.SelectionGroup)))
             {
-                groupCount++;
+                unitCount++;
                 if (reading.IsSelected)
-                    groupSelected++;
+                    selectedUnits++;
             }
 
             foreach (var group in ExclusiveGroups())
             {
-                groupCount++;
+                unitCount++;
                 if (group.Any(reading => reading.IsSelected))
-                    groupSelected++;
+                    selectedUnits++;
             }
 
-            if (groupSelected == 0)
+            if (selectedUnits == 0)
                 return false;
-            if (groupSelected != groupCount)
+            if (selectedUnits != unitCount)
                 return null;
             return true;
         }

@@ -21,9 +21,9 @@ public sealed class ReadingGroupViewModel : ObservableObject
         Description = description;
         IsExclusive = isExclusive;
         IsCollapsible = isCollapsible;
-        var visibleReadings = new ObservableCollection<ReadingSelectionViewModel>();
-        foreach (var reading in readings) visibleReadings.Add(reading);
-        Readings = new ReadOnlyObservableCollection<ReadingSelectionViewModel>(visibleReadings);
+        var items = new ObservableCollection<ReadingSelectionViewModel>();
+        foreach (var reading in readings) items.Add(reading);
+        Readings = new ReadOnlyObservableCollection<ReadingSelectionViewModel>(items);
         // Collapsible groups start collapsed. Fixed groups start expanded.
         _isExpanded = !isCollapsible;
     }
@@ -53,11 +53,11 @@ public sealed class ReadingGroupViewModel : ObservableObject
     /// </summary>
     internal static IReadOnlyList<ReadingGroupViewModel> Build(IEnumerable<ReadingSelectionViewModel> readings)
     {
-        var visible = readings.ToArray();
+        var all = readings.ToArray();
         var groups = new List<ReadingGroupViewModel>();
         // Selection-group names are compared ordinally, so case matters. The label and order come
         // from the first reading's kind.
-        foreach (var sourceGroup in visible
+        foreach (var sourceGroup in all
             .Where(reading => !string.IsNullOrWhiteSpace(reading.SelectionGroup))
             .GroupBy(reading => reading.SelectionGroup!, StringComparer.Ordinal)
             .OrderBy(group => KindRank(group.First().Kind)))
@@ -70,9 +70,9 @@ public sealed class ReadingGroupViewModel : ObservableObject
                 sourceGroup));
         }
 
-        var unique = visible.Where(reading => string.IsNullOrWhiteSpace(reading.SelectionGroup)).ToArray();
+        var ungrouped = all.Where(reading => string.IsNullOrWhiteSpace(reading.SelectionGroup)).ToArray();
         // Count readings are left out here because they go to the static block.
-        foreach (var kindGroup in unique
+        foreach (var kindGroup in ungrouped
             .Where(reading => !reading.IsPerCore && reading.Kind != Sensors.MetricKind.Count)
             .GroupBy(reading => reading.Kind)
             .OrderBy(group => KindRank(group.Key)))
@@ -86,7 +86,7 @@ public sealed class ReadingGroupViewModel : ObservableObject
         }
 
         // Per-core readings of every kind, Count included, end up here.
-        foreach (var kindGroup in unique
+        foreach (var kindGroup in ungrouped
             .Where(reading => reading.IsPerCore)
             .GroupBy(reading => reading.Kind)
             .OrderBy(group => KindRank(group.Key)))
@@ -100,7 +100,7 @@ public sealed class ReadingGroupViewModel : ObservableObject
         }
 
         // Only non-per-core Count readings reach this block. It is added only when it has members.
-        var staticInformation = unique.Where(reading => !reading.IsPerCore && reading.Kind == Sensors.MetricKind.Count).ToArray();
+        var staticInformation = ungrouped.Where(reading => !reading.IsPerCore && reading.Kind == Sensors.MetricKind.Count).ToArray();
         if (staticInformation.Length > 0)
             groups.Add(new ReadingGroupViewModel("Static information", null, false, false, staticInformation));
 

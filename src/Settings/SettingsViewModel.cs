@@ -287,32 +287,32 @@ public sealed class SettingsViewModel : ObservableObject
 
         var seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var nextOptions = new List<GamingDisplayOptionViewModel>();
-        var duplicateOrdinal = 0;
+        var ordinal = 0;
         foreach (var display in displays.Where(display => display is not null))
         {
             // The ordinal counts every non-null display, including skipped duplicates. Only the
             // geometry fallback id includes it, so fallback ids never collide with each other.
             // They do change if enumeration order changes.
-            var stableId = StableDisplayId(display, duplicateOrdinal);
+            var stableId = StableDisplayId(display, ordinal);
             // A repeated stable or device id keeps its first display. The HashSet uses the same
             // comparer as the dictionary, so the Add calls below cannot throw.
             if (!seenIds.Add(stableId))
             {
-                duplicateOrdinal++;
+                ordinal++;
                 continue;
             }
 
             if (!_gamingDisplaysById.TryGetValue(stableId, out var option))
             {
-                option = new GamingDisplayOptionViewModel(stableId, display, duplicateOrdinal);
+                option = new GamingDisplayOptionViewModel(stableId, display, ordinal);
             }
             else
             {
-                option.Synchronize(display, duplicateOrdinal);
+                option.Synchronize(display, ordinal);
             }
 
             nextOptions.Add(option);
-            duplicateOrdinal++;
+            ordinal++;
         }
 
         var selectedId = Draft.CrosshairDisplayId;

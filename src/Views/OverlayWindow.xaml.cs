@@ -563,8 +563,8 @@ public partial class OverlayWindow : Window
     private Color ResolveDeviceAccent(string groupId)
     {
         // A missing or unparsable colour falls back to the theme accent.
-        if (_config.DeviceColors.TryGetValue(groupId, out var override_)
-            && Settings.DeviceColorValue.TryParseRgb(override_, out var r, out var g, out var b))
+        if (_config.DeviceColors.TryGetValue(groupId, out var customColor)
+            && Settings.DeviceColorValue.TryParseRgb(customColor, out var r, out var g, out var b))
         {
             return Color.FromRgb(r, g, b);
         }

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Collections.Specialized;
 using System.Diagnostics;
-using DgColors = System.Drawing.ColorTranslator;
+using ColorTranslator = System.Drawing.ColorTranslator;
 using DesktopGauge.Configuration;
 using DesktopGauge.Settings;
 using DesktopGauge.Timers;
@@ -522,7 +522,7 @@ public partial class SettingsWindow : Window, INotifyPropertyChanged
             AnyColor = true,
             FullOpen = true,
             SolidColorOnly = true,
-            Color = DgColors.FromHtml(device.CurrentColorHex)
+            Color = ColorTranslator.FromHtml(device.CurrentColorHex)
         };
 
         var owner = new Win32WindowOwner(new WindowInteropHelper(this).Handle);
@@ -552,7 +552,7 @@ public partial class SettingsWindow : Window, INotifyPropertyChanged
             AnyColor = true,
             FullOpen = true,
             SolidColorOnly = true,
-            Color = DgColors.FromHtml(_viewModel.Draft.CrosshairColorHex)
+            Color = ColorTranslator.FromHtml(_viewModel.Draft.CrosshairColorHex)
         };
 
         var owner = new Win32WindowOwner(new WindowInteropHelper(this).Handle);
