@@ -28,10 +28,10 @@ public sealed class AppConfig
     public bool CrosshairEnabled { get; set; }
     public CrosshairStyle CrosshairStyle { get; set; }
     public bool CrosshairRiskAcknowledged { get; set; }
-    public string CrosshairColorHex { get; set; } = "#00FF00";
+    public string CrosshairColorHex { get; set; } = CrosshairSettingsValue.DefaultColorHex;
     public string CrosshairDisplayId { get; set; } = string.Empty;
-    public int CrosshairSize { get; set; } = 12;
-    public int CrosshairThickness { get; set; } = 2;
+    public int CrosshairSize { get; set; } = CrosshairSettingsValue.DefaultSize;
+    public int CrosshairThickness { get; set; } = CrosshairSettingsValue.DefaultThickness;
 
     /// <summary>
     /// Mutates in place and returns this. Run it after loading, because deserialized values,

@@ -21,10 +21,10 @@ public sealed class SensorService : IDisposable
     private static readonly string[] NdisFilterSuffixes = ["-QoS", " - QoS", "-WFP", " - WFP", "-Native WiFi", "-Npcap", "-Virtual", "-Packet Scheduler", "-LightWeight Filter"];
 
     /// <summary>
-    /// This value is both the MB-per-GB divisor and the dedicated-memory size below which a GPU is
-    /// classed as integrated.
+    /// The dedicated-memory size below which a GPU is classed as integrated.
     /// </summary>
     private const double LikelyIntegratedDedicatedMemoryCeilingMb = 1024;
+    private const double MegabytesPerGigabyte = 1024;
 
     private readonly Computer _computer;
     private readonly GpuTelemetry _telemetry;
@@ -1104,8 +1104,6 @@ public sealed class SensorService : IDisposable
 
     private void DiscoverGpu(IHardware gpu, bool defaultVisible)
     {
-        // 1024 serves both as the integrated threshold and as the MB-per-GB divisor for labels and
-        // the VRAM scale.
         double dedicatedMB = DedicatedGpuMemoryMb(gpu);
         string identifier = gpu.Identifier.ToString();
         string name = ShortenGpuName(gpu.Name);
@@ -1113,10 +1111,10 @@ public sealed class SensorService : IDisposable
         // Add memory size to the name if discoverable, in GB for large cards (eg an 8 GB
         // discrete card reports 8192 MB) and MB for small ones, so an adaptive/shared-memory
         // GPU with a small dedicated allocation is shown as "GPU (128MB)" rather than "GPU (0GB)".
-        if (dedicatedMB >= LikelyIntegratedDedicatedMemoryCeilingMb)
+        if (dedicatedMB >= MegabytesPerGigabyte)
         {
             // 8192 MB gives "(8GB)", 512 MB gives "(512MB)", and under 128 MB nothing is appended.
-            name += $" ({Math.Round(dedicatedMB / LikelyIntegratedDedicatedMemoryCeilingMb):0}GB)";
+            name += $" ({Math.Round(dedicatedMB / MegabytesPerGigabyte):0}GB)";
         }
         else if (dedicatedMB >= 128)
         {
@@ -1242,9 +1240,9 @@ public sealed class SensorService : IDisposable
             // 8192 MB gives a scale of 8.0 GB and 6000 MB gives 5.9 GB. The transform turns each
             // MB reading into GB.
             Add(vramUsed, identifier, name, "VRAM", "GB",
-                0, Math.Round(dedicatedMB / LikelyIntegratedDedicatedMemoryCeilingMb, 1),
+                0, Math.Round(dedicatedMB / MegabytesPerGigabyte, 1),
                 MetricKind.Memory, Provenance.DriverReported, visible: defaultVisible,
-                transform: mb => mb / LikelyIntegratedDedicatedMemoryCeilingMb,
+                transform: mb => mb / MegabytesPerGigabyte,
                 scaleBehavior: MetricScaleBehavior.HigherIsWorse);
         }
 
@@ -1434,8 +1432,8 @@ public sealed class SensorService : IDisposable
             double dedicatedMegabytes = DedicatedGpuMemoryMb(gpu);
             // 1536 MB gives "1.5 GB dedicated memory", 512 MB gives "512 MB", and an unknown size
             // adds nothing.
-            string memoryText = dedicatedMegabytes >= LikelyIntegratedDedicatedMemoryCeilingMb
-                ? $" · {dedicatedMegabytes / LikelyIntegratedDedicatedMemoryCeilingMb:0.#} GB dedicated memory"
+            string memoryText = dedicatedMegabytes >= MegabytesPerGigabyte
+                ? $" · {dedicatedMegabytes / MegabytesPerGigabyte:0.#} GB dedicated memory"
                 : dedicatedMegabytes >= 1
                     ? $" · {dedicatedMegabytes:0} MB dedicated memory"
                     : string.Empty;
@@ -1636,7 +1634,7 @@ public sealed class SensorService : IDisposable
             .Where(size => size != 0)
             .GroupBy(size => size)
             .OrderByDescending(group => group.Key)
-            .Select(group => $"{group.Count()} × {group.Key / 1024d:0.#} GiB")
+            .Select(group => $"{group.Count()} × {group.Key / MegabytesPerGigabyte:0.#} GiB")
             .ToArray();
         return groups.Length > 0 ? string.Join(" + ", groups) : "Unknown module layout";
     }

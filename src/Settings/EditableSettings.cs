@@ -30,10 +30,10 @@ public sealed class EditableSettings : ObservableObject
     private double _scale = 1.0;
     private bool _showDeviceIcons = true;
     private int _maxColumns = 4;
-    private string _crosshairColorHex = "#00FF00";
+    private string _crosshairColorHex = CrosshairSettingsValue.DefaultColorHex;
     private string _crosshairDisplayId = string.Empty;
-    private int _crosshairSize = 12;
-    private int _crosshairThickness = 2;
+    private int _crosshairSize = CrosshairSettingsValue.DefaultSize;
+    private int _crosshairThickness = CrosshairSettingsValue.DefaultThickness;
     private bool _crosshairEnabled;
     private CrosshairStyle _crosshairStyle;
     private bool _crosshairRiskAcknowledged;
@@ -175,7 +175,7 @@ public sealed class EditableSettings : ObservableObject
     /// </summary>
     public int MaxCrosshairThickness =>
         Math.Min(
-            8,
+            CrosshairSettingsValue.MaxThickness,
             CrosshairSettingsValue.ClampSize(CrosshairSize));
 
     public int CrosshairThickness

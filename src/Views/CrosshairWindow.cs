@@ -8,7 +8,7 @@ namespace DesktopGauge.Views;
 
 internal sealed class CrosshairWindow : Window
 {
-    private const double GlyphPadding = 6;
+    private const int GlyphPadding = 6;
 
     private nint _hwnd;
 
@@ -44,9 +44,9 @@ internal sealed class CrosshairWindow : Window
 
     public void ShowCrosshair(DisplaySpec display, CrosshairOptions options)
     {
-        var glyphSize = Math.Clamp(options.Size, 3, 64);
+        var glyphSize = Settings.CrosshairSettingsValue.ClampSize(options.Size);
         // Thickness stays between 1 and the smaller of 8 and the glyph size.
-        var thickness = Math.Clamp(options.Thickness, 1, Math.Min(8, glyphSize));
+        var thickness = Math.Clamp(options.Thickness, Settings.CrosshairSettingsValue.MinThickness, Math.Min(Settings.CrosshairSettingsValue.MaxThickness, glyphSize));
         // A colour that fails to parse falls back to white.
         var color = Settings.DeviceColorValue.TryParseRgb(options.ColorHex, out var red, out var green, out var blue)
             ? System.Windows.Media.Color.FromRgb(red, green, blue)
@@ -85,7 +85,7 @@ internal sealed class CrosshairWindow : Window
         // Six pixels of padding on each side leave room for the outline. Example: glyph 20 gives a
         // 32-pixel window; on a 1920-wide display it starts at Left + 944, and integer division
         // drops any odd remainder.
-        var size = Math.Clamp(glyphSize, 3, 64) + 12;
+        var size = Settings.CrosshairSettingsValue.ClampSize(glyphSize) + (2 * GlyphPadding);
         var left = display.Left + ((display.Width - size) / 2);
         var top = display.Top + ((display.Height - size) / 2);
         return (left, top, size);

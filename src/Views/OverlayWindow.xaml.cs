@@ -73,7 +73,7 @@ public partial class OverlayWindow : Window
         Opacity = _config.Opacity;
         ApplyScrim();
         Root.BorderBrush = Theme.Hairline;
-        Root.CornerRadius = new CornerRadius(13);
+        Root.CornerRadius = new CornerRadius(Theme.PanelCorner);
         EditHint.Foreground = Theme.EditEdge;
 
         _saveDebounce = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
@@ -396,7 +396,7 @@ public partial class OverlayWindow : Window
                 MaxColumns = _config.MaxColumns,
                 Glyph = DeviceGlyphs.For(group.Key),
                 ShowGlyph = _config.ShowDeviceIcons,
-                Margin = new Thickness(0, _rows.Count == 0 ? 0 : 12 * scale, 0, 0),
+                Margin = new Thickness(0, _rows.Count == 0 ? 0 : Theme.DeviceGap * scale, 0, 0),
             };
             foreach (var descriptor in group)
             {
