@@ -126,8 +126,7 @@ public sealed class DeviceRow : Panel
         dc.DrawRoundedRectangle(baseline, null, new Rect(0, 0, railWidth, height), cornerRadius, cornerRadius);
 
         // The lit segment rises from the bottom to the group's level, topped by a brighter cap.
-        var level = RailLevel;
-        if (level is { } value)
+        if (RailLevel is { } value)
         {
             // The lit segment is at least one rail width tall so its rounded ends stay round at
             // tiny levels.

@@ -424,8 +424,7 @@ public static class SupportDiagnostics
         try
         {
             // UTF-8 without a byte order mark.
-            var encoding = new UTF8Encoding(false);
-            File.WriteAllText(temporaryPath, report, encoding);
+            File.WriteAllText(temporaryPath, report, new UTF8Encoding(false));
             File.Move(temporaryPath, ReportPath, overwrite: true);
         }
         finally

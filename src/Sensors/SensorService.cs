@@ -1303,13 +1303,11 @@ public sealed class SensorService : IDisposable
             return;
         }
 
-        // The hardware identifier keeps drives of the same model apart.
-        string driveIdentifier = drive.Identifier.ToString();
         // The group id includes the hardware identifier, so two drives of the same model do not
         // share a group.
-        string id = $"storage-sensor{driveIdentifier}";
+        string groupId = $"storage-sensor{drive.Identifier}";
         // The label is the drive name cut to 14 characters and upper-cased.
-        Add(temp, id, ShortenDriveName(drive.Name), "TEMP", "°C", 0, 80, MetricKind.Temperature,
+        Add(temp, groupId, ShortenDriveName(drive.Name), "TEMP", "°C", 0, 80, MetricKind.Temperature,
             Provenance.HardwareSensor, visible: false, scaleBehavior: MetricScaleBehavior.HigherIsWorse);
     }
 
@@ -1545,8 +1543,7 @@ public sealed class SensorService : IDisposable
                 .GetAllNetworkInterfaces()
                 .Where(IsInventoryNetworkAdapter))
             {
-                long speed = adapter.Speed;
-                string connection = FormatNetworkConnection(adapter.OperationalStatus, speed);
+                string connection = FormatNetworkConnection(adapter.OperationalStatus, adapter.Speed);
                 // The counter only advances for unnamed adapters, so they are numbered 1, 2 and so
                 // on whatever their position.
                 string adapterName = adapter.Name.Length > 0
@@ -1800,27 +1797,24 @@ public sealed class SensorService : IDisposable
     {
         // Keep this short: the string is a window folder title, and long names like
         // "13th Gen Intel Core i7-13700F" make the card far too wide.
-        string shortened = name
+        // The replacements are case-sensitive, so only the exact spellings shown are removed.
+        return name
             .Replace("AMD ", string.Empty)
             .Replace("Intel ", string.Empty)
             .Replace("(R)", string.Empty)
             .Replace("(TM)", string.Empty)
             .Replace(" Processor", string.Empty)
             .Trim();
-        // The replacements are case-sensitive, so only the exact spellings shown are removed.
-        return shortened;
     }
 
     private static string ShortenGpuName(string name)
     {
-        string shortened = name
+        // Vendor prefixes are kept, since models repeat across generations and the
+        // prefix also identifies integrated parts.
+        return name
             .Replace("(TM)", string.Empty)
             .Replace("(R)", string.Empty)
             .Trim();
-
-        // Vendor prefixes are kept, since models repeat across generations and the
-        // prefix also identifies integrated parts.
-        return shortened;
     }
 
     private static string ShortenChipName(string name)

@@ -499,8 +499,6 @@ public partial class SettingsWindow : Window, INotifyPropertyChanged
 
     private ScrollViewer? SelectedTabScrollViewer()
     {
-        _ = SettingsTabs.SelectedItem;
-
         if (ReferenceEquals(SettingsTabs.SelectedItem, ReadingsTab)) return ReadingsScrollViewer;
         if (ReferenceEquals(SettingsTabs.SelectedItem, GeneralTab)) return GeneralScrollViewer;
         if (ReferenceEquals(SettingsTabs.SelectedItem, AppearanceTab)) return AppearanceScrollViewer;
